@@ -214,7 +214,7 @@ namespace CSharpO365Connector
             Hashtable runSpaceDetails = (Hashtable)runSpaceCache[tenantId];
             if (runSpaceDetails != null)
             {
-                RunspacePool pool = (RunspacePool)runSpaceDetails[""];
+                RunspacePool pool = (RunspacePool)runSpaceDetails["runspacePool"];
                 if (pool != null)
                 {
                     try
@@ -962,7 +962,7 @@ namespace CSharpO365Connector
             StreamWriter fw = null;
             try
             {
-                fw = System.IO.File.AppendText(O365Connector.logDirectory + "\\O365Logs.txt");
+                fw = System.IO.File.AppendText(Path.Combine(O365Connector.logDirectory, "O365Logs.txt"));
                 fw.WriteLine(DateTime.Now + ":" + System.AppDomain.CurrentDomain.FriendlyName + ":" + message);
             }
             catch (Exception)

@@ -116,6 +116,15 @@ namespace CSharpO365Connector.Tests
         }
 
         [Fact]
+        public void EveryCall_LogsIntoProdDirectory()
+        {
+            String prodDirectory = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "prod")).FullName;
+            File.Delete(Path.Combine(prodDirectory, "O365Logs.txt"));
+            call("TestConnection", prodDirectory: prodDirectory);
+            Assert.Contains("O365 operation end at", File.ReadAllText(Path.Combine(prodDirectory, "O365Logs.txt")));
+        }
+
+        [Fact]
         public void UnknownOperation_GivesAnEmptyReply()
         {
             Assert.Equal("", call("NoSuchOperation"));
