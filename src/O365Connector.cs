@@ -60,10 +60,9 @@ namespace CSharpO365Connector
                 String users = connection.getO365Users(1);
                 O365ConnectorUtil.log("***User scan completed***");
                 O365ConnectorUtil.log("***Started binding the details***");
-                // Each scan result is inserted exactly as it was returned, with no quoting. The
-                // combined text is valid JSON only when all three parts are JSON. A plain error
-                // code such as ae.o365.error_no_domains_found lands here unquoted.
-                String fullscanJsonString = "{\"Domain\" : " + domains + ", " + "\"Subscription\" : " + skus + ", " + "\"User\" : " + users + "}";
+                // A scan result that is not a JSON array is error text, such as
+                // ae.o365.error_no_domains_found, and is inserted as a JSON string.
+                String fullscanJsonString = "{\"Domain\" : " + O365ConnectorUtil.toJsonValue(domains) + ", " + "\"Subscription\" : " + O365ConnectorUtil.toJsonValue(skus) + ", " + "\"User\" : " + O365ConnectorUtil.toJsonValue(users) + "}";
                 O365ConnectorUtil.log("***Binding details completed***");
                 message = fullscanJsonString;
                 O365ConnectorUtil.log("####:: O365FullDiscovery End ::####");

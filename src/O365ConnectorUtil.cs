@@ -946,6 +946,17 @@ namespace CSharpO365Connector
             return jsonString;
         }
         /// <summary>
+        /// Keeps a JSON array as it is, and writes any other text as a JSON string.
+        /// </summary>
+        public static string toJsonValue(string scanResult)
+        {
+            if (scanResult.StartsWith("["))
+            {
+                return scanResult;
+            }
+            return "\"" + escapeStringForJson(scanResult) + "\"";
+        }
+        /// <summary>
         /// Only the backslash and the double quote are escaped, with the backslash done first so
         /// the added escapes are not doubled. For example, a"b\c becomes a\"b\\c. Control
         /// characters pass through unchanged.

@@ -94,6 +94,9 @@ namespace CSharpO365Connector.Tests
             Assert.Equal(2, discovery.GetProperty("Domain").GetArrayLength());
             Assert.Equal(1, discovery.GetProperty("Subscription").GetArrayLength());
             Assert.Equal(2, discovery.GetProperty("User").GetArrayLength());
+            // A failed scan's error text is a JSON string
+            JsonElement failed = JsonDocument.Parse(call("O365FullDiscovery", "wrong")).RootElement;
+            Assert.Equal("ae.o365.error_no_domains_found", failed.GetProperty("Domain").GetString());
         }
 
         [Fact]
