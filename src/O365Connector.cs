@@ -5,6 +5,8 @@ namespace CSharpO365Connector
 {
     public class O365Connector
     {
+        // One per thread, so calls for two tenants at the same time each keep their own connection
+        [ThreadStatic]
         private static O365ConnectorUtil connection;
         //directory of the file which input to the process
         public static string logDirectory;

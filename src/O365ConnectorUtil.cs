@@ -144,9 +144,9 @@ namespace CSharpO365Connector
             RunspacePool pool = null;
             try
             {
-                isInitialized = false;
                 lock (lockObject)
                 {
+                    isInitialized = false;
                     if (!isInitialized)
                     {
                         //Modules added as per the environment

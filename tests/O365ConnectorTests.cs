@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using CSharpO365Connector;
 using Xunit;
 
@@ -35,6 +36,22 @@ namespace CSharpO365Connector.Tests
             return JsonDocument.Parse(call(operation)).RootElement;
         }
 
+        // Runs the test's calls against the given tenants instead of the sample tenant
+        static void withTenants(Object tenants, Action calls)
+        {
+            String tenantFile = Path.Combine(AppContext.BaseDirectory, "test-tenants.json");
+            File.WriteAllText(tenantFile, JsonSerializer.Serialize(tenants));
+            Environment.SetEnvironmentVariable("MSONLINE_DATA", tenantFile);
+            try
+            {
+                calls();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MSONLINE_DATA", null);
+            }
+        }
+
         [Fact]
         public void TestConnection_GivesSuccess_OrTheSignInError()
         {
@@ -49,6 +66,16 @@ namespace CSharpO365Connector.Tests
             Assert.Equal("Success", account.GetProperty("Result").GetString());
             Assert.Equal("7c1f0a52-3d7e-4b8a-9e21-5a0c6f4d8b13", account.GetProperty("TenantId").GetString());
             Assert.Equal("Sample Tenant Ltd", account.GetProperty("TenantName").GetString());
+            // Two tenants whose first calls run at the same time each get their own pool and reply
+            String[] names = { "First", "Second" };
+            withTenants(names.Select(name => new { UserName = name + "@tenant.example", Password, Company = new { ObjectId = name, DisplayName = name } }), () =>
+            {
+                String[] replies = new String[names.Length];
+                Thread[] threads = names.Select((name, i) => new Thread(() => replies[i] = call("SaveO365Account", userName: name + "@tenant.example"))).ToArray();
+                Array.ForEach(threads, thread => thread.Start());
+                Array.ForEach(threads, thread => thread.Join());
+                Assert.Equal(names, replies.Select(reply => JsonDocument.Parse(reply).RootElement.GetProperty("TenantName").GetString()));
+            });
         }
 
         [Fact]
@@ -103,17 +130,8 @@ namespace CSharpO365Connector.Tests
         public void LargeReply_IsWrittenToTheResultFile()
         {
             String domainName = new String('d', 100000);
-            String tenantFile = Path.Combine(AppContext.BaseDirectory, "large-tenant.json");
-            File.WriteAllText(tenantFile, JsonSerializer.Serialize(new[] { new { UserName = "large@tenant.example", Password, Domains = new[] { new { Name = domainName } } } }));
-            Environment.SetEnvironmentVariable("MSONLINE_DATA", tenantFile);
-            try
-            {
-                Assert.Equal("Success", call("GetO365DomainDetails", userName: "large@tenant.example"));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MSONLINE_DATA", null);
-            }
+            withTenants(new[] { new { UserName = "large@tenant.example", Password, Domains = new[] { new { Name = domainName } } } }, () =>
+                Assert.Equal("Success", call("GetO365DomainDetails", userName: "large@tenant.example")));
             String resultFile = Path.Combine(Directory.GetParent(Environment.CurrentDirectory).FullName, "integration", "o365", "o365result.json");
             Assert.Equal(domainName, JsonDocument.Parse(File.ReadAllText(resultFile)).RootElement[0].GetProperty("name").GetString());
         }
