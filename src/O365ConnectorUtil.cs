@@ -524,10 +524,10 @@ namespace CSharpO365Connector
                             }
                             else if (exceptionType.Contains(".CommandNotFoundException"))
                             {
-                                // CommandNotFoundException only sets isRetried and adds no text,
-                                // so on its own it yields an empty builder, which the caller
-                                // treats as success.
+                                // CommandNotFoundException sets isRetried, and its message is
+                                // returned like any other error.
                                 isRetried = true;
+                                outputString.Append(exception.Message + "");
                             }
                             else
                             {
@@ -553,8 +553,10 @@ namespace CSharpO365Connector
                         }
                     }
                 }
+                // A terminating error, which the error stream does not hold, is thrown here.
+                powerShellObj.EndInvoke(async);
                 // With retryOnSessionExpiry false, as getO365Users passes it, the object is always
-                // disposed on the normal path.
+                // disposed.
                 if (!(retryOnSessionExpiry && isRetried))
                 {
                     powerShellObj.Dispose();
@@ -571,6 +573,10 @@ namespace CSharpO365Connector
                     isRetried = true;
                 }
                 outputString.Append(e.Message + "");
+                if (!(retryOnSessionExpiry && isRetried))
+                {
+                    powerShellObj.Dispose();
+                }
             }
 
             return outputString;

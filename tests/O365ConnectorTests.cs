@@ -94,6 +94,17 @@ namespace CSharpO365Connector.Tests
             JsonElement bob = users.Single(u => u.GetProperty("DisplayName").GetString() == "Bob Stone");
             Assert.False(bob.TryGetProperty("ImmutableId", out _));
             Assert.False(bob.TryGetProperty("ObjectGuId", out _));
+            // Without the MSOnline module the scan fails, and says so instead of giving no users
+            String modulePath = Environment.GetEnvironmentVariable("PSModulePath");
+            Environment.SetEnvironmentVariable("PSModulePath", Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "no-modules")).FullName);
+            try
+            {
+                Assert.Contains("Get-MsolUser", call("GetO365UserDetails", userName: "no-module@tenant.example"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PSModulePath", modulePath);
+            }
         }
 
         [Fact]
