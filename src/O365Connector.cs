@@ -13,10 +13,9 @@ namespace CSharpO365Connector
         public String O365SharpConnector(String userName, String password, String operation, String prodDirectory)
         {
             String message = "";
-            O365ConnectorUtil.log("O365 operation started at " + DateTime.Now);
-            // The log helper builds its file path from this static field. Lines logged before this
-            // assignment use whatever value the field already holds.
+            // The log helper builds its file path from this static field.
             logDirectory = prodDirectory;
+            O365ConnectorUtil.log("O365 operation started at " + DateTime.Now);
             // Building the helper signs in to the service before the operation name is checked, so
             // every call pays for a connection. An operation name that matches no branch returns
             // an empty string.

@@ -314,6 +314,7 @@ namespace CSharpO365Connector
                 {
                     errorList.Add("ae.o365.csharp.some_internal_error_try_again_contact_support");
                 }
+                powerShellObj.Dispose();
             }
             return result;
         }
