@@ -286,7 +286,7 @@ namespace CSharpO365Connector
             {
                 foreach (String error in errorList)
                 {
-                    errorBuilder.Append(error.ToString());
+                    errorBuilder.Append(error);
                 }
             }
             if (errorBuilder.ToString().Length > 0)
@@ -470,8 +470,6 @@ namespace CSharpO365Connector
                     powerShellObj.AddParameter("FilterScript", theScriptBlock);
 
                 }
-                Hashtable resultHash = new Hashtable();
-
                 // Rows arrive through the DataAdded handler into resultList. The returned builder
                 // carries only error text.
                 outputString = runO365Report(powerShellObj, false);
@@ -528,14 +526,14 @@ namespace CSharpO365Connector
                                 // CommandNotFoundException sets isRetried, and its message is
                                 // returned like any other error.
                                 isRetried = true;
-                                outputString.Append(exception.Message + "");
+                                outputString.Append(exception.Message);
                             }
                             else
                             {
                                 log("Unhandled Exception: " + exceptionType);
                                 log("Exception: " + exception);
 
-                                outputString.Append(exception.Message + "");
+                                outputString.Append(exception.Message);
                                 if (exception.Data != null)
                                 {
                                     log("Extra details:");
@@ -573,7 +571,7 @@ namespace CSharpO365Connector
                     log("Session Expiry occurred during the execution of runO365Report going to reInitRunspaceData");
                     isRetried = true;
                 }
-                outputString.Append(e.Message + "");
+                outputString.Append(e.Message);
                 if (!(retryOnSessionExpiry && isRetried))
                 {
                     powerShellObj.Dispose();
@@ -625,15 +623,13 @@ namespace CSharpO365Connector
                                 // Licence objects are read through reflection via Count and the
                                 // Item indexer, so the MSOnline types are never referenced
                                 // directly.
-                                Type psoType = pso.Members["Licenses"].Value.GetType();
-                                object myObj = Activator.CreateInstance(psoType);
-                                myObj = pso.Members["Licenses"].Value;
-                                int psoCount = (int)psoType.GetProperty("Count").GetValue(myObj, null);
+                                Type psoType = obj.GetType();
+                                int psoCount = (int)psoType.GetProperty("Count").GetValue(obj, null);
                                 System.Reflection.PropertyInfo psoItem = psoType.GetProperty("Item");
                                 ArrayList licenseList = new ArrayList();
                                 for (int rc = 0; rc < psoCount; rc++)
                                 {
-                                    Object myResult = psoItem.GetValue(myObj, new object[] { rc });
+                                    Object myResult = psoItem.GetValue(obj, new object[] { rc });
                                     Type resultType = myResult.GetType();
                                     String accSkuId = (String)resultType.GetProperty("AccountSkuId").GetValue(myResult, null);
                                     Object myServiceStatus = resultType.GetProperty("ServiceStatus").GetValue(myResult, null);
@@ -843,8 +839,7 @@ namespace CSharpO365Connector
                         // ServiceStatus is read through reflection via Count and Item, the same
                         // way as user licences. Every SKU object is expected to carry this member.
                         Type psoType = psObject.Members["ServiceStatus"].Value.GetType();
-                        object myObj = Activator.CreateInstance(psoType);
-                        myObj = psObject.Members["ServiceStatus"].Value;
+                        object myObj = psObject.Members["ServiceStatus"].Value;
                         int psoCount = (int)psoType.GetProperty("Count").GetValue(myObj, null);
                         System.Reflection.PropertyInfo psoItem = psoType.GetProperty("Item");
                         ArrayList servicePlanList = new ArrayList();
@@ -871,7 +866,7 @@ namespace CSharpO365Connector
                         skuList.Add(skuHash);
                     }
                 }
-                errorString = serializeToJsonString(skuList) + "\n"; ;
+                errorString = serializeToJsonString(skuList) + "\n";
             }
             else if (errorString.Length == 0)
             {
