@@ -77,9 +77,9 @@ namespace CSharpO365Connector
             // receives only "Success". The file is overwritten on every large result.
             if (message.Length > 100000)
             {
-                string fpath = Path.DirectorySeparatorChar.ToString();
+                string separator = Path.DirectorySeparatorChar.ToString();
                 //Create flie path
-                String path = Directory.GetParent(Environment.CurrentDirectory) + fpath + "integration" + fpath + "o365";
+                String path = Directory.GetParent(Environment.CurrentDirectory) + separator + "integration" + separator + "o365";
                 //Check whether directory exisits
                 if (!Directory.Exists(path))
                 {
@@ -87,7 +87,7 @@ namespace CSharpO365Connector
                     Directory.CreateDirectory(path);
                 }
                 //Write JSON to file
-                File.WriteAllText(path + fpath + "o365result.json", message);
+                File.WriteAllText(path + separator + "o365result.json", message);
                 //Display message after successful JSON file creation
                 O365ConnectorUtil.log("JSON file created successfully.");
                 O365ConnectorUtil.log("O365 operation end at " + DateTime.Now);

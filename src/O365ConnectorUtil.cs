@@ -629,44 +629,44 @@ namespace CSharpO365Connector
                                 ArrayList licenseList = new ArrayList();
                                 for (int rc = 0; rc < psoCount; rc++)
                                 {
-                                    Object myResult = psoItem.GetValue(obj, new object[] { rc });
-                                    Type resultType = myResult.GetType();
-                                    String accSkuId = (String)resultType.GetProperty("AccountSkuId").GetValue(myResult, null);
-                                    Object myServiceStatus = resultType.GetProperty("ServiceStatus").GetValue(myResult, null);
-                                    Type serviceStatusType = myServiceStatus.GetType();
-                                    System.Reflection.PropertyInfo serviceStatusCount = serviceStatusType.GetProperty("Count");
-                                    System.Reflection.PropertyInfo serviceStatusItem = serviceStatusType.GetProperty("Item");
-                                    int sscount = (int)serviceStatusCount.GetValue(myServiceStatus, null);
+                                    Object license = psoItem.GetValue(obj, new object[] { rc });
+                                    Type licenseType = license.GetType();
+                                    String accSkuId = (String)licenseType.GetProperty("AccountSkuId").GetValue(license, null);
+                                    Object serviceStatusList = licenseType.GetProperty("ServiceStatus").GetValue(license, null);
+                                    Type serviceStatusListType = serviceStatusList.GetType();
+                                    System.Reflection.PropertyInfo serviceStatusCount = serviceStatusListType.GetProperty("Count");
+                                    System.Reflection.PropertyInfo serviceStatusItem = serviceStatusListType.GetProperty("Item");
+                                    int sscount = (int)serviceStatusCount.GetValue(serviceStatusList, null);
                                     ArrayList servicePlanList = new ArrayList();
                                     for (int k = 0; k < sscount; k++)
                                     {
-                                        Object myItem = serviceStatusItem.GetValue(myServiceStatus, new object[] { k });
-                                        Type myItemType = myItem.GetType();
-                                        int provisioningStatus = (int)myItemType.GetProperty("ProvisioningStatus").GetValue(myItem, null);
+                                        Object serviceStatus = serviceStatusItem.GetValue(serviceStatusList, new object[] { k });
+                                        Type serviceStatusType = serviceStatus.GetType();
+                                        int provisioningStatus = (int)serviceStatusType.GetProperty("ProvisioningStatus").GetValue(serviceStatus, null);
                                         // Only service plans with ProvisioningStatus 1 or 3 are
                                         // kept. A licence whose plans are all filtered out still
                                         // appears, with an empty ServicePlanList.
                                         if (provisioningStatus == 1 || provisioningStatus == 3)
                                         {
-                                            Object servicePlan = myItemType.GetProperty("ServicePlan").GetValue(myItem, null);
+                                            Object servicePlan = serviceStatusType.GetProperty("ServicePlan").GetValue(serviceStatus, null);
                                             Type servicePlanType = servicePlan.GetType();
                                             string servicePlanName = servicePlanType.GetProperty("ServiceName").GetValue(servicePlan, null).ToString();
                                             string servicePlanId = servicePlanType.GetProperty("ServicePlanId").GetValue(servicePlan, null).ToString();
                                             string servicePlanServType = servicePlanType.GetProperty("ServiceType").GetValue(servicePlan, null).ToString();
                                             string servicePlanTarClass = servicePlanType.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
 
-                                            Hashtable myItemHash = new Hashtable();
-                                            myItemHash.Add("ServiceName", servicePlanName);
-                                            myItemHash.Add("ServicePlanId", servicePlanId);
-                                            myItemHash.Add("ServiceType", servicePlanServType);
-                                            myItemHash.Add("TargetClass", servicePlanTarClass);
-                                            servicePlanList.Add(myItemHash);
+                                            Hashtable servicePlanHash = new Hashtable();
+                                            servicePlanHash.Add("ServiceName", servicePlanName);
+                                            servicePlanHash.Add("ServicePlanId", servicePlanId);
+                                            servicePlanHash.Add("ServiceType", servicePlanServType);
+                                            servicePlanHash.Add("TargetClass", servicePlanTarClass);
+                                            servicePlanList.Add(servicePlanHash);
                                         }
                                     }
-                                    Hashtable servicePlanHash = new Hashtable();
-                                    servicePlanHash.Add("LicenseName", accSkuId);
-                                    servicePlanHash.Add("ServicePlanList", servicePlanList);
-                                    licenseList.Add(servicePlanHash);
+                                    Hashtable licenseHash = new Hashtable();
+                                    licenseHash.Add("LicenseName", accSkuId);
+                                    licenseHash.Add("ServicePlanList", servicePlanList);
+                                    licenseList.Add(licenseHash);
                                 }
                                 // Users with no licence entries get no Licenses key at all.
                                 if (licenseList.Count > 0)
@@ -699,14 +699,14 @@ namespace CSharpO365Connector
                                 int psoCount = (int)psoType.GetProperty("Count").GetValue(obj, null);
                                 if (psoCount > 0)
                                 {
-                                    ArrayList pAddresses = new ArrayList();
+                                    ArrayList emailAddresses = new ArrayList();
                                     System.Reflection.PropertyInfo psoItem = psoType.GetProperty("Item");
                                     for (int m = 0; m < psoCount; m++)
                                     {
-                                        string pAddress = (string)psoItem.GetValue(obj, new object[] { m });
-                                        pAddresses.Add(pAddress);
+                                        string emailAddress = (string)psoItem.GetValue(obj, new object[] { m });
+                                        emailAddresses.Add(emailAddress);
                                     }
-                                    resultHash["AlternateEmailAddresses"] = pAddresses;
+                                    resultHash["AlternateEmailAddresses"] = emailAddresses;
                                 }
                             }
                             else if (attribute.Equals("AlternateMobilePhones", StringComparison.OrdinalIgnoreCase))
@@ -715,14 +715,14 @@ namespace CSharpO365Connector
                                 int psoCount = (int)psoType.GetProperty("Count").GetValue(obj, null);
                                 if (psoCount > 0)
                                 {
-                                    ArrayList pAddresses = new ArrayList();
+                                    ArrayList mobilePhones = new ArrayList();
                                     System.Reflection.PropertyInfo psoItem = psoType.GetProperty("Item");
                                     for (int m = 0; m < psoCount; m++)
                                     {
-                                        string pAddress = (string)psoItem.GetValue(obj, new object[] { m });
-                                        pAddresses.Add(pAddress);
+                                        string mobilePhone = (string)psoItem.GetValue(obj, new object[] { m });
+                                        mobilePhones.Add(mobilePhone);
                                     }
-                                    resultHash["AlternateMobilePhones"] = pAddresses;
+                                    resultHash["AlternateMobilePhones"] = mobilePhones;
                                 }
                             }
 
@@ -839,21 +839,21 @@ namespace CSharpO365Connector
                         // ServiceStatus is read through reflection via Count and Item, the same
                         // way as user licences. Every SKU object is expected to carry this member.
                         Type psoType = psObject.Members["ServiceStatus"].Value.GetType();
-                        object myObj = psObject.Members["ServiceStatus"].Value;
-                        int psoCount = (int)psoType.GetProperty("Count").GetValue(myObj, null);
+                        object serviceStatusList = psObject.Members["ServiceStatus"].Value;
+                        int psoCount = (int)psoType.GetProperty("Count").GetValue(serviceStatusList, null);
                         System.Reflection.PropertyInfo psoItem = psoType.GetProperty("Item");
                         ArrayList servicePlanList = new ArrayList();
                         for (int rc = 0; rc < psoCount; rc++)
                         {
-                            Object myResult = psoItem.GetValue(myObj, new object[] { rc });
-                            Type resultType = myResult.GetType();
-                            Object servicePlan = resultType.GetProperty("ServicePlan").GetValue(myResult, null);
+                            Object serviceStatus = psoItem.GetValue(serviceStatusList, new object[] { rc });
+                            Type serviceStatusType = serviceStatus.GetType();
+                            Object servicePlan = serviceStatusType.GetProperty("ServicePlan").GetValue(serviceStatus, null);
                             Type servicePlanType = servicePlan.GetType();
                             var servicePlanName = servicePlanType.GetProperty("ServiceName").GetValue(servicePlan, null).ToString();
                             var servicePlanId = servicePlanType.GetProperty("ServicePlanId").GetValue(servicePlan, null).ToString();
                             var servicePlanServType = servicePlanType.GetProperty("ServiceType").GetValue(servicePlan, null).ToString();
                             var servicePlanTarClass = servicePlanType.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
-                            var prov_status = resultType.GetProperty("ProvisioningStatus").GetValue(myResult, null).ToString();
+                            var prov_status = serviceStatusType.GetProperty("ProvisioningStatus").GetValue(serviceStatus, null).ToString();
                             Hashtable servicePlanHash = new Hashtable();
                             servicePlanHash.Add("ServiceName", servicePlanName);
                             servicePlanHash.Add("ServicePlanId", servicePlanId);
